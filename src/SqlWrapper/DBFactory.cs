@@ -38,8 +38,6 @@ namespace ELLERIX.SqlWrapper
         }
         public DBFactory(string connKeyName)
         {
-            // Only this constructor records keyname, so the alert email shows the key for it
-            // alone.
             keyname = connKeyName;
             int cmdTimeOut = 120;
             FillDBO(connKeyName, cmdTimeOut);
@@ -50,6 +48,7 @@ namespace ELLERIX.SqlWrapper
         }
         public DBFactory(string connKeyName, int commandTimeOut)
         {
+            keyname = connKeyName;
             FillDBO(connKeyName, commandTimeOut);
         }
         private void FillDBO(string connKeyName, int commandTimeOut)

@@ -78,7 +78,7 @@ namespace ELLERIX.SqlWrapper
 			{
 				foreach (IDataParameter parameter in prams)
 				{
-					((MySql.Data.MySqlClient.MySqlCommand)cmd).Parameters.AddWithValue(parameter.ParameterName, parameter.Value);
+					cmd.Parameters.Add(parameter);
 				}
 			}
 			//return parameter to get response or result
@@ -349,8 +349,21 @@ namespace ELLERIX.SqlWrapper
 			return dtRet;
 		}
 
+		/// <summary>
+		/// Columns are mapped by position, so the DataTable's column order must match the
+		/// destination table's.
+		/// </summary>
 		public void BulkCopy(string tableName, DataTable dataTable)
 		{
+			using (MySql.Data.MySqlClient.MySqlConnection con = new MySql.Data.MySqlClient.MySqlConnection(this.ConnString))
+			using (MySql.Data.MySqlClient.MySqlDataAdapter da = new MySql.Data.MySqlClient.MySqlDataAdapter("SELECT * FROM " + tableName + " LIMIT 0", con))
+			using (MySql.Data.MySqlClient.MySqlCommandBuilder builder = new MySql.Data.MySqlClient.MySqlCommandBuilder(da))
+			{
+				DataTable dtDest = new DataTable();
+				da.Fill(dtDest);
+				foreach (DataRow row in dataTable.Rows) dtDest.Rows.Add(row.ItemArray);
+				da.Update(dtDest);
+			}
 		}
 
 		public int GetRecCount(string strQry)

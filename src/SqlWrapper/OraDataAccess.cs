@@ -356,14 +356,10 @@ namespace ELLERIX.SqlWrapper
                 return null;
         }
 
-        /// <summary>
-        /// OpenConnection sets conn, but the command is bound to the Connection property, which
-        /// nothing in this class sets.
-        /// </summary>
         public int ExecuteSQL(string sqlQry)
         {
             OpenConnection();
-            cmd = new OracleCommand(sqlQry, (OracleConnection)this.Connection);
+            cmd = new OracleCommand(sqlQry, conn);
             cmd.CommandType = CommandType.Text;
             cmd.CommandTimeout = this.CommandTimeOut;
 
@@ -377,7 +373,7 @@ namespace ELLERIX.SqlWrapper
             OpenConnection();
             DataTable dtRet = new DataTable();
 
-            cmd = new OracleCommand(sqlQry, (OracleConnection)this.Connection);
+            cmd = new OracleCommand(sqlQry, conn);
             cmd.CommandType = CommandType.Text;
             cmd.CommandTimeout = this.CommandTimeOut;
             da = new OracleDataAdapter(cmd);
@@ -392,7 +388,7 @@ namespace ELLERIX.SqlWrapper
             OpenConnection();
             DataSet dtRet = new DataSet();
 
-            cmd = new OracleCommand(sqlQry, (OracleConnection)this.Connection);
+            cmd = new OracleCommand(sqlQry, conn);
             cmd.CommandType = CommandType.Text;
             cmd.CommandTimeout = this.CommandTimeOut;
             da = new OracleDataAdapter(cmd);
