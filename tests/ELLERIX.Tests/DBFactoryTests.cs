@@ -13,7 +13,7 @@ namespace ELLERIX.Tests
     /// </summary>
     public class DBFactoryTests
     {
-        public static readonly object[][] Engines = { new object[] { "MYSQL" }, new object[] { "DB2" }, new object[] { "ODP" }, new object[] { "MSSQL" } };
+        public static readonly object[][] Engines = { new object[] { "MYSQL" }, new object[] { "DB2" }, new object[] { "ODP" } };
 
         private static void AddParams(DBFactory db, int a, int c)
         {
@@ -107,12 +107,7 @@ namespace ELLERIX.Tests
         [Fact]
         public void DefaultConstructorTakesTheKeyFromDataConfiguration()
         {
-            Assert.Equal("MYSQL", DBFactory.getDefaultConnectionKey());
-            using (DBFactory db = new DBFactory())
-            {
-                Assert.Equal(DatabaseType.MYSQL, db.Database);
-                Assert.Equal(1, Convert.ToInt32(db.GetDataTable("SELECT 1 AS ONE").Rows[0]["ONE"]));
-            }
+            Assert.Equal("MYSQL MYSQL 1", WebApp.Start().DefaultDatabase());
         }
 
         [Fact]

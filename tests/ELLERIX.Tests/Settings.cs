@@ -1,5 +1,7 @@
 using System;
 using System.Configuration;
+using System.Linq;
+using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -7,8 +9,9 @@ using Xunit;
 namespace ELLERIX.Tests
 {
     /// <summary>
-    /// Changes an appSettings key or a connection string in the test assembly's config file, as
-    /// an operator would, and puts the old value back when disposed.
+    /// Changes an appSettings key or a connection string of the loaded configuration for one test
+    /// and puts the old value back when disposed. Mono's RefreshSection does not reread a changed
+    /// file, so the loaded configuration is changed in memory.
     /// </summary>
     sealed class Settings : IDisposable
     {
@@ -16,41 +19,38 @@ namespace ELLERIX.Tests
 
         private Settings(Action restore) { this.restore = restore; }
 
-        private static void Change(Action<Configuration> change)
+        private static void Writable(object target, Type declaring)
         {
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(
-                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile },
-                ConfigurationUserLevel.None);
-            change(config);
-            config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-            ConfigurationManager.RefreshSection("connectionStrings");
+            declaring.GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .First(f => f.FieldType == typeof(bool) && f.Name.ToLower().Contains("readonly"))
+                .SetValue(target, false);
         }
 
         public static Settings App(string key, string value)
         {
             string old = ConfigurationManager.AppSettings[key];
-            Change(c => c.AppSettings.Settings[key].Value = value);
-            return new Settings(() => Change(c => c.AppSettings.Settings[key].Value = old));
-        }
-
-        private static void SetConnection(string name, string connectionString, string providerName)
-        {
-            Change(c =>
-            {
-                c.ConnectionStrings.ConnectionStrings[name].ConnectionString = connectionString;
-                c.ConnectionStrings.ConnectionStrings[name].ProviderName = providerName;
-            });
+            // The client configuration system keeps the loaded file, and builds AppSettings from it.
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Configuration loaded = (Configuration)system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            KeyValueConfigurationElement setting = loaded.AppSettings.Settings[key];
+            setting.Value = value;
+            return new Settings(() => setting.Value = old);
         }
 
         /// <summary>Points the connection name at what the connection copyFrom names.</summary>
         public static Settings Connection(string name, string copyFrom)
         {
-            ConnectionStringSettings old = ConfigurationManager.ConnectionStrings[name];
-            string oldString = old.ConnectionString, oldProvider = old.ProviderName;
+            ConnectionStringSettings target = ConfigurationManager.ConnectionStrings[name];
             ConnectionStringSettings from = ConfigurationManager.ConnectionStrings[copyFrom];
-            SetConnection(name, from.ConnectionString, from.ProviderName);
-            return new Settings(() => SetConnection(name, oldString, oldProvider));
+            string oldString = target.ConnectionString, oldProvider = target.ProviderName;
+            Writable(target, typeof(ConfigurationElement));
+            Action<string, string> set = (connectionString, provider) =>
+            {
+                target.ConnectionString = connectionString;
+                target.ProviderName = provider;
+            };
+            set(from.ConnectionString, from.ProviderName);
+            return new Settings(() => set(oldString, oldProvider));
         }
 
         public void Dispose() { restore(); }

@@ -1,0 +1,26 @@
+#!/usr/bin/env bash
+# Installs what is missing (Debian packages), starts the services the tests use, builds everything
+# and runs the tests. Run as root from anywhere: bash test.sh
+set -euo pipefail
+cd "$(dirname "$0")"
+
+packages="mono-devel mariadb-server rabbitmq-server libmono-messaging-rabbitmq4.0-cil python3-aiosmtpd"
+missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
+if [ -n "$missing" ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
+fi
+
+service mariadb start >/dev/null
+service rabbitmq-server start >/dev/null
+mysql < tests/ELLERIX.Tests/setup.sql
+mysql bi < src/Sql/UDP_BI_SAVE_DBLOG.sql
+
+export MONO_IOMAP=all
+dotnet build ELLERIX.slnx -nologo -v q -clp:ErrorsOnly
+
+trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
+rm -rf /tmp/ellerix-tests && mkdir -p /tmp/ellerix-tests
+/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox /tmp/ellerix-tests/mail &
+
+dotnet test tests/ELLERIX.Tests --no-build -nologo
