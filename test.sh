@@ -21,6 +21,7 @@ dotnet build ELLERIX.slnx -nologo -v q -clp:ErrorsOnly
 
 trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
 rm -rf /tmp/ellerix-tests && mkdir -p /tmp/ellerix-tests
+mono stubs/MongoServer/bin/Debug/net48/MongoServer.exe 27117 &
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox /tmp/ellerix-tests/mail &
 
 dotnet test tests/ELLERIX.Tests --no-build -nologo

@@ -90,15 +90,13 @@ namespace ELLERIX.SqlWrapper
         /// <returns></returns>
         public bool DeleteRow(string collectionName, string key, Object value)
         {
-            // status is never assigned after this, so the result is false whether or not a
-            // document was removed.
             bool status = false;
             try
             {
                 var collection = mongoDatabase.GetCollection<BsonDocument>(collectionName);
                 var filter = Builders<BsonDocument>.Filter.Eq(key, value);
                 // Removes only the first matching document; no match is not an error.
-                collection.DeleteOne(filter);
+                status = collection.DeleteOne(filter).DeletedCount > 0;
             }
             catch (Exception ex)
             {

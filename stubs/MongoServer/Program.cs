@@ -1,0 +1,254 @@
+// Stand-in MongoDB server (see README): no MongoDB server can be had here, so this answers the
+// MongoDB wire protocol on a local port for what MongoData's calls send through the real driver.
+// It keeps documents in memory by database and collection and does the work on them: equality
+// filters, ascending or descending sort, field exclusion, $set, and returning the updated document.
+// Start: mono MongoServer.exe PORT
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using MongoDB.Bson;
+using MongoDB.Bson.IO;
+using MongoDB.Bson.Serialization;
+
+namespace MongoServer
+{
+    static class Program
+    {
+        const int OpReply = 1, OpQuery = 2004, OpMsg = 2013;
+
+        static readonly Dictionary<string, List<BsonDocument>> collections = new Dictionary<string, List<BsonDocument>>();
+        static int lastRequestId;
+
+        static void Main(string[] args)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
+            listener.Start();
+            while (true)
+            {
+                TcpClient client = listener.AcceptTcpClient();
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            }
+        }
+
+        static void Serve(TcpClient client)
+        {
+            using (client)
+            using (var stream = client.GetStream())
+            {
+                var reader = new BinaryReader(stream);
+                try
+                {
+                    while (true)
+                    {
+                        int length = reader.ReadInt32();
+                        int requestId = reader.ReadInt32();
+                        reader.ReadInt32();
+                        int opCode = reader.ReadInt32();
+                        byte[] body = reader.ReadBytes(length - 16);
+                        byte[] reply = opCode == OpQuery ? ReplyToQuery(body) : ReplyToMsg(body);
+                        int replyOp = opCode == OpQuery ? OpReply : OpMsg;
+                        var writer = new BinaryWriter(stream);
+                        writer.Write(16 + reply.Length);
+                        writer.Write(Interlocked.Increment(ref lastRequestId));
+                        writer.Write(requestId);
+                        writer.Write(replyOp);
+                        writer.Write(reply);
+                        writer.Flush();
+                    }
+                }
+                catch (EndOfStreamException) { }
+                catch (IOException) { }
+            }
+        }
+
+        /// <summary>OP_QUERY on a $cmd collection: the driver's opening handshake.</summary>
+        static byte[] ReplyToQuery(byte[] body)
+        {
+            var input = new MemoryStream(body);
+            var reader = new BinaryReader(input);
+            reader.ReadInt32();
+            string collection = ReadCString(reader);
+            reader.ReadInt32();
+            reader.ReadInt32();
+            BsonDocument command = BsonSerializer.Deserialize<BsonDocument>(new BsonBinaryReader(input));
+            if (command.Contains("$query")) command = command["$query"].AsBsonDocument;
+            byte[] document = Run(command, collection.Substring(0, collection.IndexOf('.'))).ToBson();
+            var output = new MemoryStream();
+            var writer = new BinaryWriter(output);
+            writer.Write(0);
+            writer.Write(0L);
+            writer.Write(0);
+            writer.Write(1);
+            writer.Write(document);
+            return output.ToArray();
+        }
+
+        /// <summary>OP_MSG: a body section, and document sequences that join it as arrays.</summary>
+        static byte[] ReplyToMsg(byte[] body)
+        {
+            var input = new MemoryStream(body);
+            var reader = new BinaryReader(input);
+            uint flags = reader.ReadUInt32();
+            long end = body.Length - ((flags & 1) != 0 ? 4 : 0);
+            BsonDocument command = null;
+            var sequences = new BsonDocument();
+            while (input.Position < end)
+            {
+                if (reader.ReadByte() == 0)
+                {
+                    command = BsonSerializer.Deserialize<BsonDocument>(new BsonBinaryReader(input));
+                    continue;
+                }
+                long sectionEnd = input.Position + reader.ReadInt32();
+                string name = ReadCString(reader);
+                var documents = new BsonArray();
+                while (input.Position < sectionEnd)
+                    documents.Add(BsonSerializer.Deserialize<BsonDocument>(new BsonBinaryReader(input)));
+                sequences[name] = documents;
+            }
+            command.Merge(sequences);
+            var output = new MemoryStream();
+            output.Write(new byte[5], 0, 5);
+            byte[] document = Run(command, command["$db"].AsString).ToBson();
+            output.Write(document, 0, document.Length);
+            return output.ToArray();
+        }
+
+        static string ReadCString(BinaryReader reader)
+        {
+            var bytes = new List<byte>();
+            for (byte b = reader.ReadByte(); b != 0; b = reader.ReadByte()) bytes.Add(b);
+            return Encoding.UTF8.GetString(bytes.ToArray());
+        }
+
+        static BsonDocument Run(BsonDocument command, string database)
+        {
+            try
+            {
+                return Execute(command, database);
+            }
+            catch (Exception ex)
+            {
+                return new BsonDocument { { "ok", 0 }, { "errmsg", ex.Message }, { "code", 2 } };
+            }
+        }
+
+        static BsonDocument Execute(BsonDocument command, string database)
+        {
+            string name = command.GetElement(0).Name;
+            switch (name.ToLower())
+            {
+                case "ismaster":
+                case "hello":
+                    return new BsonDocument
+                    {
+                        { "ismaster", true }, { "maxBsonObjectSize", 16777216 }, { "maxMessageSizeBytes", 48000000 },
+                        { "maxWriteBatchSize", 100000 }, { "localTime", DateTime.UtcNow }, { "minWireVersion", 0 },
+                        { "maxWireVersion", 8 }, { "ok", 1 }
+                    };
+                case "ping":
+                    return new BsonDocument("ok", 1);
+            }
+            List<BsonDocument> documents = Collection(database + "." + command[0].AsString);
+            lock (documents)
+            {
+                switch (name)
+                {
+                    case "insert":
+                        documents.AddRange(command["documents"].AsBsonArray.Select(d => d.AsBsonDocument));
+                        return new BsonDocument { { "n", command["documents"].AsBsonArray.Count }, { "ok", 1 } };
+                    case "update":
+                        int updated = 0;
+                        foreach (BsonDocument update in command["updates"].AsBsonArray)
+                            foreach (BsonDocument match in Matches(documents, update["q"].AsBsonDocument).Take(update.GetValue("multi", false).ToBoolean() ? int.MaxValue : 1))
+                            {
+                                Set(match, update["u"].AsBsonDocument);
+                                updated++;
+                            }
+                        return new BsonDocument { { "n", updated }, { "nModified", updated }, { "ok", 1 } };
+                    case "delete":
+                        int deleted = 0;
+                        foreach (BsonDocument delete in command["deletes"].AsBsonArray)
+                            foreach (BsonDocument match in Matches(documents, delete["q"].AsBsonDocument).Take(delete["limit"].ToInt32() == 0 ? int.MaxValue : 1).ToList())
+                            {
+                                documents.Remove(match);
+                                deleted++;
+                            }
+                        return new BsonDocument { { "n", deleted }, { "ok", 1 } };
+                    case "count":
+                        return new BsonDocument { { "n", Matches(documents, command.GetValue("query", new BsonDocument()).AsBsonDocument).Count() }, { "ok", 1 } };
+                    case "find":
+                        IEnumerable<BsonDocument> found = Sorted(Matches(documents, command.GetValue("filter", new BsonDocument()).AsBsonDocument), command.GetValue("sort", null));
+                        if (command.Contains("limit")) found = found.Take(command["limit"].ToInt32());
+                        var batch = new BsonArray(found.Select(d => Project(d, command.GetValue("projection", null))));
+                        return new BsonDocument
+                        {
+                            { "cursor", new BsonDocument { { "firstBatch", batch }, { "id", 0L }, { "ns", database + "." + command[0].AsString } } },
+                            { "ok", 1 }
+                        };
+                    case "findAndModify":
+                        BsonDocument first = Sorted(Matches(documents, command["query"].AsBsonDocument), command.GetValue("sort", null)).FirstOrDefault();
+                        BsonDocument before = first == null ? null : first.DeepClone().AsBsonDocument;
+                        if (first != null) Set(first, command["update"].AsBsonDocument);
+                        BsonDocument value = command.GetValue("new", false).ToBoolean() ? first : before;
+                        return new BsonDocument
+                        {
+                            { "lastErrorObject", new BsonDocument { { "n", first == null ? 0 : 1 }, { "updatedExisting", first != null } } },
+                            { "value", value == null ? (BsonValue)BsonNull.Value : Project(value, command.GetValue("fields", null)) },
+                            { "ok", 1 }
+                        };
+                }
+            }
+            return new BsonDocument { { "ok", 0 }, { "errmsg", "no such command: '" + name + "'" }, { "code", 59 } };
+        }
+
+        static List<BsonDocument> Collection(string fullName)
+        {
+            lock (collections)
+            {
+                List<BsonDocument> documents;
+                if (!collections.TryGetValue(fullName, out documents)) collections[fullName] = documents = new List<BsonDocument>();
+                return documents;
+            }
+        }
+
+        /// <summary>Documents in which every field of the filter has an equal value.</summary>
+        static IEnumerable<BsonDocument> Matches(List<BsonDocument> documents, BsonDocument filter)
+        {
+            return documents.Where(d => filter.All(f => d.Contains(f.Name) && d[f.Name].CompareTo(f.Value) == 0));
+        }
+
+        static IEnumerable<BsonDocument> Sorted(IEnumerable<BsonDocument> documents, BsonValue sort)
+        {
+            if (sort == null) return documents;
+            IOrderedEnumerable<BsonDocument> sorted = documents.OrderBy(d => 0);
+            foreach (BsonElement key in sort.AsBsonDocument)
+            {
+                Func<BsonDocument, BsonValue> field = d => d.GetValue(key.Name, BsonNull.Value);
+                sorted = key.Value.ToInt32() < 0 ? sorted.ThenByDescending(field) : sorted.ThenBy(field);
+            }
+            return sorted;
+        }
+
+        /// <summary>Applies an update's $set fields.</summary>
+        static void Set(BsonDocument document, BsonDocument update)
+        {
+            foreach (BsonElement field in update["$set"].AsBsonDocument) document[field.Name] = field.Value;
+        }
+
+        /// <summary>Leaves out the fields a projection excludes (value 0).</summary>
+        static BsonDocument Project(BsonDocument document, BsonValue projection)
+        {
+            BsonDocument copy = document.DeepClone().AsBsonDocument;
+            if (projection != null)
+                foreach (BsonElement field in projection.AsBsonDocument)
+                    if (field.Value.ToInt32() == 0) copy.Remove(field.Name);
+            return copy;
+        }
+    }
+}
