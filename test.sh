@@ -22,6 +22,10 @@ dotnet build ELLERIX.slnx -nologo -v q -clp:ErrorsOnly
 trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
 rm -rf /tmp/ellerix-tests && mkdir -p /tmp/ellerix-tests
 mono stubs/MongoServer/bin/Debug/net48/MongoServer.exe 27117 &
+mono stubs/TdsServer/bin/Debug/net48/TdsServer.exe 14330 127.0.0.1 3306 &
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox /tmp/ellerix-tests/mail &
+for port in 27117 14330 2525; do
+    for try in $(seq 100); do (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done
+done
 
 dotnet test tests/ELLERIX.Tests --no-build -nologo

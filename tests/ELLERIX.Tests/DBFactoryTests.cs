@@ -13,7 +13,7 @@ namespace ELLERIX.Tests
     /// </summary>
     public class DBFactoryTests
     {
-        public static readonly object[][] Engines = { new object[] { "MYSQL" }, new object[] { "DB2" }, new object[] { "ODP" } };
+        public static readonly object[][] Engines = { new object[] { "MYSQL" }, new object[] { "DB2" }, new object[] { "ODP" }, new object[] { "MSSQL" } };
 
         private static void AddParams(DBFactory db, int a, int c)
         {

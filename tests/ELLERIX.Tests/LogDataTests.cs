@@ -130,12 +130,18 @@ namespace ELLERIX.Tests
             Assert.EndsWith("\tthrough log4net", log4[1]);
         }
 
-        [Fact]
-        public void ErrorEntriesAreSavedThroughTheDatabaseProcedure()
+        /// <summary>DSN_BI on MariaDB, then on the SQL Server stand-in.</summary>
+        [Theory]
+        [InlineData("MYSQL")]
+        [InlineData("MSSQL")]
+        public void ErrorEntriesAreSavedThroughTheDatabaseProcedure(string dsnBi)
         {
-            LogData.Write(sub, "Orders", LogMode.Error, "saved error", 3);
-            LogData.Write(sub, "Orders", LogMode.DBError, "saved db error", 4);
-            LogData.Write(sub, "Orders", LogMode.Info, "not saved", 5);
+            using (Settings.Connection("DSN_BI", dsnBi))
+            {
+                LogData.Write(sub, "Orders", LogMode.Error, "saved error", 3);
+                LogData.Write(sub, "Orders", LogMode.DBError, "saved db error", 4);
+                LogData.Write(sub, "Orders", LogMode.Info, "not saved", 5);
+            }
 
             using (DBFactory db = new DBFactory("MYSQL"))
             {
