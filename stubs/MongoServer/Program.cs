@@ -1,7 +1,9 @@
 // Stand-in MongoDB server (see README): no MongoDB server can be had here, so this answers the
 // MongoDB wire protocol on a local port for what MongoData's calls send through the real driver.
-// It keeps documents in memory by database and collection and does the work on them: equality
-// filters, ascending or descending sort, field exclusion, $set, and returning the updated document.
+// It keeps documents in memory by database and collection and does the work on them: filters with
+// plain values (equality), the field operators $eq, $ne, $gt, $gte, $lt, $lte, $in, $nin, $exists
+// and the top-level $and, $or, $nor (any other operator gets an error reply), ascending or
+// descending sort, field exclusion, $set, and returning the updated document.
 // Start: mono MongoServer.exe PORT
 using System;
 using System.Collections.Generic;
@@ -217,10 +219,67 @@ namespace MongoServer
             }
         }
 
-        /// <summary>Documents in which every field of the filter has an equal value.</summary>
+        /// <summary>Documents the filter matches; the filter is read before any document, so an operator not applied here is refused.</summary>
         static IEnumerable<BsonDocument> Matches(List<BsonDocument> documents, BsonDocument filter)
         {
-            return documents.Where(d => filter.All(f => d.Contains(f.Name) && d[f.Name].CompareTo(f.Value) == 0));
+            return documents.Where(Test(filter));
+        }
+
+        /// <summary>Every element of the filter must hold: $and, $or, $nor over filters, or a field's value or operators.</summary>
+        static Func<BsonDocument, bool> Test(BsonDocument filter)
+        {
+            var tests = new List<Func<BsonDocument, bool>>();
+            foreach (BsonElement element in filter)
+            {
+                string field = element.Name;
+                if (field.StartsWith("$"))
+                {
+                    List<Func<BsonDocument, bool>> parts = element.Value.AsBsonArray.Select(f => Test(f.AsBsonDocument)).ToList();
+                    switch (field)
+                    {
+                        case "$and": tests.Add(d => parts.All(p => p(d))); break;
+                        case "$or": tests.Add(d => parts.Any(p => p(d))); break;
+                        case "$nor": tests.Add(d => !parts.Any(p => p(d))); break;
+                        default: throw new NotSupportedException("unknown top level operator: " + field);
+                    }
+                    continue;
+                }
+                BsonDocument operators = element.Value as BsonDocument;
+                if (operators == null || operators.ElementCount == 0 || !operators.GetElement(0).Name.StartsWith("$"))
+                {
+                    BsonValue value = element.Value;
+                    tests.Add(d => Compare(d, field, value) == 0);
+                    continue;
+                }
+                foreach (BsonElement op in operators)
+                {
+                    BsonValue operand = op.Value;
+                    switch (op.Name)
+                    {
+                        case "$eq": tests.Add(d => Compare(d, field, operand) == 0); break;
+                        case "$ne": tests.Add(d => Compare(d, field, operand) != 0); break;
+                        case "$gt": tests.Add(d => Compare(d, field, operand) > 0); break;
+                        case "$gte": tests.Add(d => Compare(d, field, operand) >= 0); break;
+                        case "$lt": tests.Add(d => Compare(d, field, operand) < 0); break;
+                        case "$lte": tests.Add(d => Compare(d, field, operand) <= 0); break;
+                        case "$in": tests.Add(d => operand.AsBsonArray.Any(v => Compare(d, field, v) == 0)); break;
+                        case "$nin": tests.Add(d => !operand.AsBsonArray.Any(v => Compare(d, field, v) == 0)); break;
+                        case "$exists": tests.Add(d => d.Contains(field) == operand.ToBoolean()); break;
+                        default: throw new NotSupportedException("unknown operator: " + op.Name);
+                    }
+                }
+            }
+            return d => tests.All(t => t(d));
+        }
+
+        /// <summary>The field's value compared with the operand, or null when the field is missing or
+        /// the two are of kinds MongoDB does not order against each other (numbers compare with numbers).</summary>
+        static int? Compare(BsonDocument document, string field, BsonValue operand)
+        {
+            BsonValue value;
+            if (!document.TryGetValue(field, out value)) return null;
+            if (value.BsonType != operand.BsonType && !(value.IsNumeric && operand.IsNumeric)) return null;
+            return value.CompareTo(operand);
         }
 
         static IEnumerable<BsonDocument> Sorted(IEnumerable<BsonDocument> documents, BsonValue sort)

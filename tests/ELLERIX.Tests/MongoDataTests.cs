@@ -31,6 +31,7 @@ namespace ELLERIX.Tests
             Assert.Equal(new[] { "b", "a", "c" }, mongo.GetRecords<Item>(collection).Select(i => i.Name));
             Assert.Equal(3, mongo.GetRecords<Item>(collection, "Name", "c").Single().Rank);
             Assert.Equal(new[] { "b", "a" }, mongo.GetRecords<Item>(collection, Builders<BsonDocument>.Filter.Eq("State", "new")).Select(i => i.Name));
+            Assert.Equal(new[] { "b", "c" }, mongo.GetRecords<Item>(collection, Builders<BsonDocument>.Filter.Gt("Rank", 1)).Select(i => i.Name));
 
             mongo.UpdateRow(collection, "State", "open", "new");
             Assert.Equal(new[] { "open", "new", "done" }, mongo.GetRecords<Item>(collection).Select(i => i.State));
@@ -38,7 +39,7 @@ namespace ELLERIX.Tests
             Item top = mongo.UpdateAndGetTopRecord<Item>(collection, "State", "new", "State", "taken", "Rank");
             Assert.Equal("a", top.Name);
             Assert.Equal("taken", top.State);
-            top = mongo.UpdateAndGetTopRecord<Item>(collection, Builders<BsonDocument>.Filter.Eq("State", "open"), "Rank", 9, "Name");
+            top = mongo.UpdateAndGetTopRecord<Item>(collection, Builders<BsonDocument>.Filter.In("State", new[] { "open", "done" }), "Rank", 9, "Name");
             Assert.Equal("b", top.Name);
             Assert.Equal(9, top.Rank);
 
