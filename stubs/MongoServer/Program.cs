@@ -3,7 +3,9 @@
 // It keeps documents in memory by database and collection and does the work on them: filters with
 // plain values (equality), the field operators $eq, $ne, $gt, $gte, $lt, $lte, $in, $nin, $exists
 // and the top-level $and, $or, $nor (any other operator gets an error reply), ascending or
-// descending sort, field exclusion, $set, and returning the updated document.
+// descending sort, field exclusion, $set, and returning the updated document. In equality a
+// regular expression matches a string by its pattern, a missing field counts as null, and an
+// array field matches when the whole array or any element does ($ne, $nin: none of them).
 // Start: mono MongoServer.exe PORT
 using System;
 using System.Collections.Generic;
@@ -248,7 +250,7 @@ namespace MongoServer
                 if (operators == null || operators.ElementCount == 0 || !operators.GetElement(0).Name.StartsWith("$"))
                 {
                     BsonValue value = element.Value;
-                    tests.Add(d => Compare(d, field, value) == 0);
+                    tests.Add(d => Holds(d, field, v => Equal(v, value)));
                     continue;
                 }
                 foreach (BsonElement op in operators)
@@ -256,14 +258,14 @@ namespace MongoServer
                     BsonValue operand = op.Value;
                     switch (op.Name)
                     {
-                        case "$eq": tests.Add(d => Compare(d, field, operand) == 0); break;
-                        case "$ne": tests.Add(d => Compare(d, field, operand) != 0); break;
-                        case "$gt": tests.Add(d => Compare(d, field, operand) > 0); break;
-                        case "$gte": tests.Add(d => Compare(d, field, operand) >= 0); break;
-                        case "$lt": tests.Add(d => Compare(d, field, operand) < 0); break;
-                        case "$lte": tests.Add(d => Compare(d, field, operand) <= 0); break;
-                        case "$in": tests.Add(d => operand.AsBsonArray.Any(v => Compare(d, field, v) == 0)); break;
-                        case "$nin": tests.Add(d => !operand.AsBsonArray.Any(v => Compare(d, field, v) == 0)); break;
+                        case "$eq": tests.Add(d => Holds(d, field, v => Equal(v, operand))); break;
+                        case "$ne": tests.Add(d => !Holds(d, field, v => Equal(v, operand))); break;
+                        case "$gt": tests.Add(d => Holds(d, field, v => Compare(v, operand) > 0)); break;
+                        case "$gte": tests.Add(d => Holds(d, field, v => Compare(v, operand) >= 0)); break;
+                        case "$lt": tests.Add(d => Holds(d, field, v => Compare(v, operand) < 0)); break;
+                        case "$lte": tests.Add(d => Holds(d, field, v => Compare(v, operand) <= 0)); break;
+                        case "$in": tests.Add(d => Holds(d, field, v => operand.AsBsonArray.Any(o => Equal(v, o)))); break;
+                        case "$nin": tests.Add(d => !Holds(d, field, v => operand.AsBsonArray.Any(o => Equal(v, o)))); break;
                         case "$exists": tests.Add(d => d.Contains(field) == operand.ToBoolean()); break;
                         default: throw new NotSupportedException("unknown operator: " + op.Name);
                     }
@@ -272,12 +274,24 @@ namespace MongoServer
             return d => tests.All(t => t(d));
         }
 
-        /// <summary>The field's value compared with the operand, or null when the field is missing or
-        /// the two are of kinds MongoDB does not order against each other (numbers compare with numbers).</summary>
-        static int? Compare(BsonDocument document, string field, BsonValue operand)
+        /// <summary>Whether the test holds for the field's value (null when the field is missing) or, where that is an array, for any of its elements.</summary>
+        static bool Holds(BsonDocument document, string field, Func<BsonValue, bool> test)
         {
-            BsonValue value;
-            if (!document.TryGetValue(field, out value)) return null;
+            BsonValue value = document.GetValue(field, BsonNull.Value);
+            return test(value) || value.IsBsonArray && value.AsBsonArray.Any(test);
+        }
+
+        /// <summary>Equality, where a regular expression matches a string by its pattern and options.</summary>
+        static bool Equal(BsonValue value, BsonValue operand)
+        {
+            if (operand.IsBsonRegularExpression && value.IsString) return operand.AsBsonRegularExpression.ToRegex().IsMatch(value.AsString);
+            return Compare(value, operand) == 0;
+        }
+
+        /// <summary>The value compared with the operand, or null when the two are of kinds MongoDB
+        /// does not order against each other (numbers compare with numbers).</summary>
+        static int? Compare(BsonValue value, BsonValue operand)
+        {
             if (value.BsonType != operand.BsonType && !(value.IsNumeric && operand.IsNumeric)) return null;
             return value.CompareTo(operand);
         }

@@ -16,6 +16,7 @@ namespace ELLERIX.Tests
             public string Name { get; set; }
             public int Rank { get; set; }
             public string State { get; set; }
+            public List<string> Tags { get; set; }
         }
 
         private readonly string collection = "items" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -26,10 +27,11 @@ namespace ELLERIX.Tests
         {
             mongo.InsertRow(new Dictionary<string, object> { { "Name", "b" }, { "Rank", 2 }, { "State", "new" } }, collection);
             mongo.InsertObject(new Item { Name = "a", Rank = 1, State = "new" }, collection);
-            mongo.InsertObject(new Item { Name = "c", Rank = 3, State = "done" }, collection);
+            mongo.InsertObject(new Item { Name = "c", Rank = 3, State = "done", Tags = new List<string> { "gift", "rush" } }, collection);
 
             Assert.Equal(new[] { "b", "a", "c" }, mongo.GetRecords<Item>(collection).Select(i => i.Name));
             Assert.Equal(3, mongo.GetRecords<Item>(collection, "Name", "c").Single().Rank);
+            Assert.Equal("c", mongo.GetRecords<Item>(collection, "Tags", "rush").Single().Name);
             Assert.Equal(new[] { "b", "a" }, mongo.GetRecords<Item>(collection, Builders<BsonDocument>.Filter.Eq("State", "new")).Select(i => i.Name));
             Assert.Equal(new[] { "b", "c" }, mongo.GetRecords<Item>(collection, Builders<BsonDocument>.Filter.Gt("Rank", 1)).Select(i => i.Name));
 
