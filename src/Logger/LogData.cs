@@ -12,6 +12,9 @@ namespace ELLERIX.Logger
     /// </summary>
     public static class LogData
     {
+        /// <summary>Held while a log file is checked and written, one writer at a time.</summary>
+        private static readonly object FileLock = new object();
+
         /// <summary>
         /// Used by Write(string, string, LogMode, string) when ERRORLOG_TYPE is unset or
         /// unrecognised. It writes only to the file in web-log format and never to the database or
@@ -231,8 +234,7 @@ namespace ELLERIX.Logger
                         break;
                 }
 
-                // A null ex passes this check but then throws when the message is built below. The
-                // outer catch swallows that, so a null exception writes nothing.
+                // A null ex passes this check, and its entry is written with empty fields.
                 if (ex != null)
                     if (ex.Message.Trim().ToUpper().Contains("THREAD WAS BEING ABORTED."))
                         return;
@@ -251,11 +253,11 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                // TargetSite and StackTrace are null for an exception that was never thrown. In
-                // that case this line throws and the entry is silently lost.
-                string msg = "Message:" + ex.Message.ToString().Trim() + ",Source:" + ex.Source.ToString().Trim() +
-                             ",Method:" + ex.TargetSite.Name.ToString().Trim() + ",Trace:" +
-                             ex.StackTrace.ToString().Trim();
+                // Source, TargetSite and StackTrace are null for an exception that was never
+                // thrown; they are written empty.
+                string msg = "Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
+                             ex?.StackTrace?.ToString().Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, "0");
                 if (isDbLog)
@@ -316,9 +318,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = methodName + "::Message:" + ex.Message.ToString().Trim() + ",Source:" + ex.Source.ToString().Trim() +
-                             ",Method:" + ex.TargetSite.Name.ToString().Trim() + ",Trace:" +
-                             ex.StackTrace.ToString().Trim();
+                string msg = methodName + "::Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
+                             ex?.StackTrace?.ToString().Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, "0");
                 if (isDbLog)
@@ -381,9 +383,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = "Message:" + ex.Message.ToString().Trim() + ",Source:" + ex.Source.ToString().Trim() +
-                             ",Method:" + ex.TargetSite.Name.ToString().Trim() + ",Trace:" +
-                             ex.StackTrace.ToString().Trim();
+                string msg = "Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
+                             ex?.StackTrace?.ToString().Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString());
                 if (isDbLog)
@@ -446,9 +448,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = methodName + "::Message:" + ex.Message.ToString().Trim() + ",Source:" + ex.Source.ToString().Trim() +
-                             ",Method:" + ex.TargetSite.Name.ToString().Trim() + ",Trace:" +
-                             ex.StackTrace.ToString().Trim();
+                string msg = methodName + "::Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
+                             ex?.StackTrace?.ToString().Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString());
                 if (isDbLog)
@@ -510,9 +512,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = "Message:" + ex.Message.ToString().Trim() + ",Source:" + ex.Source.ToString().Trim() +
-                             ",Method:" + ex.TargetSite.Name.ToString().Trim() + ",Trace:" +
-                             ex.StackTrace.ToString().Trim();
+                string msg = "Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
+                             ex?.StackTrace?.ToString().Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString(), uriStream, uriQuery, uriPort, userAgent);
 
@@ -576,9 +578,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = methodName + "::Message:" + ex.Message.ToString().Trim() + ",Source:" + ex.Source.ToString().Trim() +
-                             ",Method:" + ex.TargetSite.Name.ToString().Trim() + ",Trace:" +
-                             ex.StackTrace.ToString().Trim();
+                string msg = methodName + "::Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
+                             ex?.StackTrace?.ToString().Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString(), uriStream, uriQuery, uriPort, userAgent);
 
@@ -670,67 +672,68 @@ namespace ELLERIX.Logger
             string uriQuery = string.Empty;
             string uriPort = string.Empty;
             string userAgent = string.Empty;
-            try
+            lock (FileLock)
             {
-                // The header is written when the file is new or empty. This keeps the header at
-                // the top of each rolled-over file.
-                if (File.Exists(filePath))
+                try
                 {
-                    objFInfo = new FileInfo(filePath);
-                    if (objFInfo.Length == 0)
+                    // The header is written when the file is new or empty. This keeps the header at
+                    // the top of each rolled-over file.
+                    if (File.Exists(filePath))
+                    {
+                        objFInfo = new FileInfo(filePath);
+                        if (objFInfo.Length == 0)
+                            addHeaders(filePath);
+                    }
+                    else
+                    {
                         addHeaders(filePath);
-                }
-                else
-                {
-                    addHeaders(filePath);
-                }
+                    }
 
-                sbLog.Append(DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss") + " ");
+                    sbLog.Append(DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss") + " ");
 
-                sbLog.Append(getServerIPAdd() + " ");
+                    sbLog.Append(getServerIPAdd() + " ");
 
-                // A blank field becomes "-", and the space after each value acts as the separator.
-                // SubModule fills the cs-method column.
-                sbLog.Append((sMethod != "") ? sMethod.Replace(' ', '+') + " " : "- ");
+                    // A blank field becomes "-", and the space after each value acts as the separator.
+                    // SubModule fills the cs-method column.
+                    sbLog.Append((sMethod != "") ? sMethod.Replace(' ', '+') + " " : "- ");
 
-                //Append 4 entries for logging URI and query string and Agent
-                getURLInfo(ref uriStream, ref uriQuery, ref uriPort, ref userAgent);
+                    //Append 4 entries for logging URI and query string and Agent
+                    getURLInfo(ref uriStream, ref uriQuery, ref uriPort, ref userAgent);
 
-                sbLog.Append((uriStream != "") ? uriStream + " " : "- ");
+                    sbLog.Append((uriStream != "") ? uriStream + " " : "- ");
 
-                sbLog.Append((uriQuery != "") ? uriQuery + " " : "- ");
+                    sbLog.Append((uriQuery != "") ? uriQuery + " " : "- ");
 
-                // The port is always written as "80" in this overload.
-                sbLog.Append("80 ");
+                    // The port is always written as "80" in this overload.
+                    sbLog.Append("80 ");
 
-                // The log mode fills the s-port-adjacent column that the header names cs-username.
-                sbLog.Append((logMode != "") ? logMode.Replace(' ', '+') + " " : "- ");
+                    // The log mode fills the s-port-adjacent column that the header names cs-username.
+                    sbLog.Append((logMode != "") ? logMode.Replace(' ', '+') + " " : "- ");
 
-                //Append Client's IP Address
-                sbLog.Append(GetClientIP());
-                sbLog.Append((userAgent != "") ? userAgent + " " : "- ");
+                    //Append Client's IP Address
+                    sbLog.Append(GetClientIP());
+                    sbLog.Append(!string.IsNullOrEmpty(userAgent) ? userAgent.Replace(' ', '+') + " " : "- ");
 
-                //Status 200 = 'success'
-                sbLog.Append("200 ");
-                //Substatus
-                sbLog.Append("- ");
+                    //Status 200 = 'success'
+                    sbLog.Append("200 ");
+                    //Substatus
+                    sbLog.Append("- ");
 
-                sbLog.Append((message != "") ? message.Replace(' ', '+') + " " : "- ");
+                    sbLog.Append((message != "") ? message.Replace(' ', '+') + " " : "- ");
 
-                // The line has one column fewer than the #Fields header lists, so parsers that map
-                // by header will shift the last fields.
-                sbLog.Append((timetaken != "") ? timetaken : "0");
+                    sbLog.Append((timetaken != "") ? timetaken : "0");
                 
-                // The file is opened for each line. Concurrent writers in the same process can
-                // collide, and that failure is swallowed.
-                StreamWriter sw = File.AppendText(filePath);
-                sw.WriteLine(sbLog.ToString());
-                sw.Close();
-                sw = null;
+                    // The file is opened for each line; FileLock keeps writers in this process from
+                    // colliding.
+                    StreamWriter sw = File.AppendText(filePath);
+                    sw.WriteLine(sbLog.ToString());
+                    sw.Close();
+                    sw = null;
 
+                }
+                catch { }
+                finally { objFInfo = null; }
             }
-            catch { }
-            finally { objFInfo = null; }
 
         }
         private static void LogFile(string filePath, string sMethod, string logMode, string message, string timetaken,
@@ -738,60 +741,64 @@ namespace ELLERIX.Logger
         {
             FileInfo objFInfo = null;
             System.Text.StringBuilder sbLog = new System.Text.StringBuilder();
-            try
+            lock (FileLock)
             {
-                if (File.Exists(filePath))
+                try
                 {
-                    objFInfo = new FileInfo(filePath);
-                    if (objFInfo.Length == 0)
+                    if (File.Exists(filePath))
+                    {
+                        objFInfo = new FileInfo(filePath);
+                        if (objFInfo.Length == 0)
+                            addHeaders(filePath);
+                    }
+                    else
+                    {
                         addHeaders(filePath);
+                    }
+
+                    sbLog.Append(DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss") + " ");
+
+                    sbLog.Append(getServerIPAdd() + " ");
+
+                    sbLog.Append((sMethod != "") ? sMethod.Replace(' ', '+') + " " : "- ");
+
+                    sbLog.Append((uriStream != "") ? uriStream + " " : "- ");
+
+                    sbLog.Append((uriQuery != "") ? uriQuery + " " : "- ");
+
+                    // An empty port is written as ":", not "-".
+                    sbLog.Append((uriPort != "") ? uriPort + " " : ": ");
+
+                    sbLog.Append((logMode != "") ? logMode.Replace(' ', '+') + " " : "- ");
+
+                    //Append Client's IP Address
+                    sbLog.Append(GetClientIP());
+
+                    sbLog.Append(!string.IsNullOrEmpty(userAgent) ? userAgent.Replace(' ', '+') + " " : "- ");
+
+                    //Status 200 = 'success'
+                    sbLog.Append("200 ");
+                    //Substatus
+                    sbLog.Append("- ");
+
+                    sbLog.Append((message != "") ? message.Replace(' ', '+') + " " : "- ");
+
+                    sbLog.Append((timetaken != "") ? timetaken : "0");
+                    StreamWriter sw = File.AppendText(filePath);
+                    sw.WriteLine(sbLog.ToString());
+                    sw.Close();
+                    sw = null;
                 }
-                else
-                {
-                    addHeaders(filePath);
-                }
-
-                sbLog.Append(DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss") + " ");
-
-                sbLog.Append(getServerIPAdd() + " ");
-
-                sbLog.Append((sMethod != "") ? sMethod.Replace(' ', '+') + " " : "- ");
-
-                sbLog.Append((uriStream != "") ? uriStream + " " : "- ");
-
-                sbLog.Append((uriQuery != "") ? uriQuery + " " : "- ");
-
-                // An empty port is written as ":", not "-".
-                sbLog.Append((uriPort != "") ? uriPort + " " : ": ");
-
-                sbLog.Append((logMode != "") ? logMode.Replace(' ', '+') + " " : "- ");
-
-                //Append Client's IP Address
-                sbLog.Append(GetClientIP());
-
-                sbLog.Append((userAgent != "") ? userAgent + " " : "- ");
-
-                //Status 200 = 'success'
-                sbLog.Append("200 ");
-                //Substatus
-                sbLog.Append("- ");
-
-                sbLog.Append((message != "") ? message.Replace(' ', '+') + " " : "- ");
-
-                sbLog.Append((timetaken != "") ? timetaken : "0");
-                StreamWriter sw = File.AppendText(filePath);
-                sw.WriteLine(sbLog.ToString());
-                sw.Close();
-                sw = null;
+                catch { }
+                finally { objFInfo = null; }
             }
-            catch { }
-            finally { objFInfo = null; }
 
         }
 
         /// <summary>
-        /// Prefers the X-Forwarded-For header, which may hold a comma-separated list, and falls
-        /// back to the direct peer address. The result includes its trailing separator space.
+        /// Prefers the X-Forwarded-For header, which may hold a comma-separated list (its spaces
+        /// become '+'), and falls back to the direct peer address. The result includes its
+        /// trailing separator space.
         /// </summary>
         internal static string GetClientIP()
         {
@@ -800,7 +807,7 @@ namespace ELLERIX.Logger
             {
                 if (HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null)
                 {
-                    sIP = HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"].ToString();
+                    sIP = HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"].ToString().Replace(' ', '+');
                 }
                 else if (HttpContext.Current.Request.UserHostAddress.Length != 0)
                 {
@@ -821,7 +828,7 @@ namespace ELLERIX.Logger
                 System.Text.StringBuilder strHeaders = new System.Text.StringBuilder();
                 strHeaders.AppendLine("#Version: 1.0");
                 strHeaders.AppendLine("#Date: " + DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss"));
-                strHeaders.AppendLine("#Fields: date time s-ip cs-method cs-uri-stem cs-uri-query s-port cs-username c-ip cs(User-Agent) cs(Referer) sc-status sc-substatus sc-win32-status time-taken");
+                strHeaders.AppendLine("#Fields: date time s-ip cs-method cs-uri-stem cs-uri-query s-port cs-username c-ip cs(User-Agent) sc-status sc-substatus sc-win32-status time-taken");
 
                 StreamWriter sw = File.AppendText(sFilePath);
                 sw.WriteLine(strHeaders.ToString());
@@ -972,25 +979,28 @@ namespace ELLERIX.Logger
 
                 FileInfo objFile = null;
 
-                try
+                lock (FileLock)
                 {
-                    if (File.Exists(sPathFile))
+                    try
                     {
-                        objFile = new FileInfo(sPathFile);
-                    }
-                    StreamWriter sw = File.AppendText(sPathFile);
-                    sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + Message);
-                    sw.Close();
-                    sw = null;
+                        if (File.Exists(sPathFile))
+                        {
+                            objFile = new FileInfo(sPathFile);
+                        }
+                        StreamWriter sw = File.AppendText(sPathFile);
+                        sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + Message);
+                        sw.Close();
+                        sw = null;
 
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine(ex.Message);
-                }
-                finally
-                {
-                    objFile = null;
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.Message);
+                    }
+                    finally
+                    {
+                        objFile = null;
+                    }
                 }
 
 

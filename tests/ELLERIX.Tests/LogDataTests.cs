@@ -39,7 +39,7 @@ namespace ELLERIX.Tests
         {
             LogData.Write(sub, "Orders", LogMode.Info, "hello world");
             LogData.Write(sub, "Orders", LogMode.Info, "timed", 25);
-            LogData.Write(sub, "Orders", LogMode.Info, "from caller", 7, "/api/orders", "?id=1", "8080", "Agent/1.0");
+            LogData.Write(sub, "Orders", LogMode.Info, "from caller", 7, "/api/orders", "?id=1", "8080", "Agent/1.0 (X11)");
             LogData.Write(sub, "Orders", LogMode.Info, new List<string> { "joined", "list" });
 
             string[] lines = Lines("Orders_Info.txt");
@@ -47,9 +47,10 @@ namespace ELLERIX.Tests
             Assert.StartsWith("#Fields: date time s-ip cs-method", lines[2]);
             string[] entries = lines.Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
             Assert.Equal(4, entries.Length);
+            Assert.All(entries, e => Assert.Equal(lines[2].Split(' ').Length - 1, e.Split(' ').Length));
             Assert.Contains(" " + sub + " - - 80 Info - - 200 - hello+world 0", entries[0]);
             Assert.EndsWith(" timed 25", entries[1]);
-            Assert.Contains(" " + sub + " /api/orders ?id=1 8080 Info - Agent/1.0 200 - from+caller 7", entries[2]);
+            Assert.Contains(" " + sub + " /api/orders ?id=1 8080 Info - Agent/1.0+(X11) 200 - from+caller 7", entries[2]);
             Assert.EndsWith(" joined+list 0", entries[3]);
         }
 
@@ -97,11 +98,15 @@ namespace ELLERIX.Tests
             LogData.Write(sub, "Orders", LogMode.Excep, ex, 12, "Caller2");
             LogData.Write(sub, "Orders", LogMode.Excep, ex, 13, "/u", "?q", "81", "UA");
             LogData.Write(sub, "Orders", LogMode.Excep, ex, 14, "/u", "?q", "81", "UA", "Caller3");
+            LogData.Write(sub, "Orders", LogMode.Excep, new Exception("never thrown"));
+            LogData.Write(sub, "Orders", LogMode.Excep, (Exception)null);
 
             string[] named = Lines("Orders_Excep.txt").Where(l => !l.StartsWith("#") && l.Length > 0).ToArray();
-            Assert.Equal(2, named.Length);
+            Assert.Equal(4, named.Length);
             Assert.Contains(" Message:boom,Source:ELLERIX.Tests,Method:Thrown,Trace:", named[0]);
             Assert.Contains(" Caller1::Message:boom,Source:", named[1]);
+            Assert.EndsWith(" Message:never+thrown,Source:,Method:,Trace: 0", named[2]);
+            Assert.EndsWith(" Message:,Source:,Method:,Trace: 0", named[3]);
 
             string[] shared = Lines("Excep.txt").Where(l => !l.StartsWith("#") && l.Length > 0).ToArray();
             Assert.Equal(4, shared.Length);
@@ -172,7 +177,7 @@ namespace ELLERIX.Tests
         {
             WebApp.Start().LogInARequest(sub);
 
-            Assert.Contains(Lines("Orders_Info.txt"), l => l.Contains(" /app/page.aspx ?id=7 80 Info 198.51.100.7 Browser/2.0 200 - in+a+request "));
+            Assert.Contains(Lines("Orders_Info.txt"), l => l.Contains(" /app/page.aspx ?id=7 80 Info 198.51.100.7 Browser/2.0+(X11) 200 - in+a+request "));
             Assert.Contains(Lines("Context.txt"), l => l.Contains(" step+one+step+two "));
         }
     }

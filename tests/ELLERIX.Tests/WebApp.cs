@@ -30,7 +30,7 @@ namespace ELLERIX.Tests
             public Request() : base("page.aspx", "id=7", TextWriter.Null) { }
             public override string GetKnownRequestHeader(int index)
             {
-                return index == HeaderUserAgent ? "Browser/2.0" : base.GetKnownRequestHeader(index);
+                return index == HeaderUserAgent ? "Browser/2.0 (X11)" : base.GetKnownRequestHeader(index);
             }
             public override string[][] GetUnknownRequestHeaders()
             {
