@@ -8,9 +8,12 @@ namespace ELLERIX.Logger
 {
     class NLoger : ILog
     {
+        /// <summary>Held while the NLog configuration is read or changed and the line written.</summary>
+        private static readonly object ConfigLock = new object();
+
         /// <summary>
-        /// Builds a new configuration on every call. Assigning it replaces the whole NLog
-        /// configuration, so only this FileName's target stays active.
+        /// Each FileName gets its own target and a rule for the logger of the same name, added to
+        /// the configuration in use; the first call, with no configuration yet, creates it.
         /// </summary>
         public void WriteLog(string FilePath, string FileName, string Message)
         {
@@ -27,13 +30,40 @@ namespace ELLERIX.Logger
                 sImpleLayoutWithHeaderFooter.Header = simpleLayoutHeader;
                 sImpleLayoutWithHeaderFooter.Layout = simpleLayoutContent;
 
-                NLog.Logger _logger = NLog.LogManager.GetLogger(FileName);
-                if (_logger.Factory.Configuration != null)
+                lock (ConfigLock)
                 {
-                    var fileTarget = _logger.Factory.Configuration.FindTargetByName(FileName);
-                    // A target that already exists under this name is reused as is; otherwise the
-                    // configuration is replaced.
-                    if (fileTarget == null)
+                    NLog.Logger _logger = NLog.LogManager.GetLogger(FileName);
+                    if (_logger.Factory.Configuration != null)
+                    {
+                        var fileTarget = _logger.Factory.Configuration.FindTargetByName(FileName);
+                        // A target that already exists under this name is pointed at this call's
+                        // folder; otherwise one is added to the configuration in use.
+                        if (fileTarget == null)
+                        {
+                            logConfig = _logger.Factory.Configuration;
+                            var fileLogTarget = new FileTarget()
+                            {
+                                Layout = sImpleLayoutWithHeaderFooter,
+                                FileName = FilePath + @"\" + FileName + ".log",
+                                ArchiveFileName = FilePath + @"\" + FileName + ".{####}.log",
+                                ArchiveAboveSize = 1048576 * 5,
+                                ConcurrentWrites = true,
+                                KeepFileOpen = false,
+                                Encoding = Encoding.UTF8,
+                                Name = FileName
+                            };
+                            logConfig.AddTarget(FileName, fileLogTarget);
+                            var logInfo = new LoggingRule(FileName, LogLevel.Trace, fileLogTarget);
+                            logConfig.LoggingRules.Add(logInfo);
+                            NLog.LogManager.ReconfigExistingLoggers();
+                        }
+                        else
+                        {
+                            ((FileTarget)fileTarget).FileName = FilePath + @"\" + FileName + ".log";
+                            ((FileTarget)fileTarget).ArchiveFileName = FilePath + @"\" + FileName + ".{####}.log";
+                        }
+                    }
+                    else
                     {
                         var fileLogTarget = new FileTarget()
                         {
@@ -47,33 +77,14 @@ namespace ELLERIX.Logger
                             Name = FileName
                         };
                         logConfig.AddTarget(FileName, fileLogTarget);
-                        var logInfo = new LoggingRule("*", LogLevel.Trace, fileLogTarget);
+                        var logInfo = new LoggingRule(FileName, LogLevel.Trace, fileLogTarget);
                         logConfig.LoggingRules.Add(logInfo);
                         NLog.LogManager.Configuration = logConfig;
                         NLog.LogManager.ReconfigExistingLoggers();
                     }
+                    _logger = NLog.LogManager.GetLogger(FileName);
+                    _logger.Trace(Message);
                 }
-                else
-                {
-                    var fileLogTarget = new FileTarget()
-                    {
-                        Layout = sImpleLayoutWithHeaderFooter,
-                        FileName = FilePath + @"\" + FileName + ".log",
-                        ArchiveFileName = FilePath + @"\" + FileName + "{####}.log",
-                        ArchiveAboveSize = 1048576 * 5,
-                        ConcurrentWrites = true,
-                        KeepFileOpen = false,
-                        Encoding = Encoding.UTF8,
-                        Name = FileName
-                    };
-                    logConfig.AddTarget(FileName, fileLogTarget);
-                    var logInfo = new LoggingRule("*", LogLevel.Trace, fileLogTarget);
-                    logConfig.LoggingRules.Add(logInfo);
-                    NLog.LogManager.Configuration = logConfig;
-                    NLog.LogManager.ReconfigExistingLoggers();
-                }
-                _logger = NLog.LogManager.GetLogger(FileName);
-                _logger.Trace(Message);
             }
             catch { }
         }

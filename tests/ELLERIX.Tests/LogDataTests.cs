@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Messaging;
+using System.Threading;
 using ELLERIX.Logger;
 using ELLERIX.SqlWrapper;
 using Xunit;
@@ -133,6 +134,30 @@ namespace ELLERIX.Tests
             string[] log4 = Lines("Info_Lf.txt");
             Assert.Equal("DATE\tMESSAGE", log4[0]);
             Assert.EndsWith("\tthrough log4net", log4[1]);
+        }
+
+        [Theory]
+        [InlineData("NLOG", ".log")]
+        [InlineData("LOG4NET", ".txt")]
+        public void TwoThreadsLoggingToTwoFilesKeepToTheirOwnFile(string type, string extension)
+        {
+            string[] names = { "One", "Two" };
+            using (Settings.App("ERRORLOG_TYPE", type))
+            {
+                Thread[] threads = names.Select(name => new Thread(() =>
+                {
+                    for (int i = 0; i < 200; i++) LogData.Write(sub, name, LogMode.Info, name + " line");
+                })).ToArray();
+                foreach (Thread thread in threads) thread.Start();
+                foreach (Thread thread in threads) thread.Join();
+            }
+
+            foreach (string name in names)
+            {
+                string[] entries = Lines("Info_" + name + extension).Where(l => l.EndsWith(" line")).ToArray();
+                Assert.Equal(200, entries.Length);
+                Assert.All(entries, l => Assert.EndsWith(name + " line", l));
+            }
         }
 
         /// <summary>DSN_BI on MariaDB, then on the SQL Server stand-in.</summary>
