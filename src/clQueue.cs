@@ -38,7 +38,7 @@ namespace ELLERIX
                 MyMessage.Formatter = new XmlMessageFormatter(new System.Type[] { typeof(string) });
                 MyMessage.Body = _cdrrecord;
                 msgQ.Send(MyMessage);
-                MyMessage = null;
+                MyMessage.Dispose();
 
 
 
@@ -50,7 +50,7 @@ namespace ELLERIX
             }
             finally
             {
-                msgQ = null;
+                if (msgQ != null) msgQ.Dispose();
 
             }
         }

@@ -33,9 +33,9 @@ namespace ELLERIX.SqlWrapper
         {
             try
             {
-                // A connection in any state other than Closed (Open, Broken, Connecting) is kept
-                // as is; only null or Closed makes a fresh one.
-                if (Connection == null || Connection.State == ConnectionState.Closed)
+                // An Open or Connecting connection is kept as is; null, Closed or Broken makes a
+                // fresh one.
+                if (Connection == null || Connection.State == ConnectionState.Closed || Connection.State == ConnectionState.Broken)
                 {
                     Connection = new DB2Connection(ConnString);
                     Connection.Open();
@@ -120,8 +120,8 @@ namespace ELLERIX.SqlWrapper
                 case SqlType.BigInt: pDbTye = DB2Type.BigInt; break;
                 case SqlType.Binary: pDbTye = DB2Type.Binary; break;
                 // DB2 has no bit type, so booleans go as SmallInt 1 or 0; only "true" or "1" (any
-                // case) count as 1. A null value throws here.
-                case SqlType.Bit: pDbTye = DB2Type.SmallInt; if (value.ToString().ToLower() == "true" || value.ToString().ToLower() == "1") value = 1; else value = 0; break;
+                // case) count as 1. A null value stays null.
+                case SqlType.Bit: pDbTye = DB2Type.SmallInt; if (value == null) break; if (value.ToString().ToLower() == "true" || value.ToString().ToLower() == "1") value = 1; else value = 0; break;
                 case SqlType.Char: pDbTye = DB2Type.Char; break;
                 case SqlType.Decimal: pDbTye = DB2Type.Decimal; break;
                 case SqlType.Float: pDbTye = DB2Type.Float; break;

@@ -228,12 +228,14 @@ namespace ELLERIX.SqlWrapper
                         using (MailMessage mail = new MailMessage(emailFrom, emailTo, clGeneral.getCongigVal("EMAIL_SUBJECT"), strb.ToString()))
                         {
                             mail.IsBodyHtml = true;
-                            System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(credentials[0]);
-                            // Timeout is in milliseconds, so the send is given only 100 ms.
-                            smtp.Timeout = 100;
-                            smtp.UseDefaultCredentials = false;
-                            smtp.Credentials = new System.Net.NetworkCredential(credentials[1], credentials[2], "");
-                            smtp.Send(mail);
+                            using (System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(credentials[0]))
+                            {
+                                // Timeout is in milliseconds: the send is given 100 seconds.
+                                smtp.Timeout = 100000;
+                                smtp.UseDefaultCredentials = false;
+                                smtp.Credentials = new System.Net.NetworkCredential(credentials[1], credentials[2], "");
+                                smtp.Send(mail);
+                            }
                         }
                     }
                 }
@@ -441,9 +443,8 @@ namespace ELLERIX.SqlWrapper
             }
             catch { }
 
-            // Falls back to the key "ConnectionString" when the setting is empty. A missing key
-            // yields null, which is returned as is rather than replaced.
-            return databaseKeyName == string.Empty ? "ConnectionString" : databaseKeyName;
+            // Falls back to the key "ConnectionString" when the setting is empty or missing.
+            return string.IsNullOrEmpty(databaseKeyName) ? "ConnectionString" : databaseKeyName;
         }
     }
 }

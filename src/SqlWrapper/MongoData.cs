@@ -22,8 +22,7 @@ namespace ELLERIX.SqlWrapper
         IMongoDatabase mongoDatabase = null;
         JsonWriterSettings jsonSetting = new JsonWriterSettings() { OutputMode = JsonOutputMode.Strict };
         /// <summary>
-        /// Construction errors are swallowed, so a bad connection string or name leaves
-        /// mongoDatabase null and each later call fails inside its own try.
+        /// A bad connection string or database name throws here.
         /// </summary>
         public MongoData(string connString, string dbName)
         {
@@ -32,7 +31,10 @@ namespace ELLERIX.SqlWrapper
                 client = new MongoClient(connString);
                 mongoDatabase = client.GetDatabase(dbName);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
         }
 
         /// <summary>
@@ -178,10 +180,7 @@ namespace ELLERIX.SqlWrapper
                 var collection = mongoDatabase.GetCollection<BsonDocument>(collectionName);
                 if (collection.Find(filter).Count() > 0)
                 {
-                    // This overload serializes with the driver's default JSON mode rather than
-                    // jsonSetting, so ObjectId, date or similar values may come out in a form
-                    // Newtonsoft reads differently.
-                    var value = collection.Find(filter).Project(Builders<BsonDocument>.Projection.Exclude("_id")).ToList().ToJson();
+                    var value = collection.Find(filter).Project(Builders<BsonDocument>.Projection.Exclude("_id")).ToList().ToJson(jsonSetting);
                     response = JsonConvert.DeserializeObject<List<T>>(value);
                 }
                 else

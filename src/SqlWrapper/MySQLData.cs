@@ -380,14 +380,13 @@ namespace ELLERIX.SqlWrapper
 				cmd = new MySql.Data.MySqlClient.MySqlCommand(strQry, con);
 
 				// The first column of the first row must parse as an int. If the query fails,
-				// returns no row, or the value cannot be parsed, 0 comes back, which looks the
-				// same as a real count of zero.
+				// returns no row, or the value cannot be parsed, the error is thrown.
 				int iRetVal = int.Parse(cmd.ExecuteScalar().ToString());
 				return iRetVal;
 			}
 			catch (Exception)
 			{
-				return 0;
+				throw;
 			}
 			finally
 			{

@@ -326,10 +326,12 @@ namespace ELLERIX.SqlWrapper
             // Opens its own connection from ConnString. The load is done in one internal
             // transaction, so a failure rolls back the whole batch. The column layout of dataTable
             // must match tableName.
-            OracleBulkCopy oraBulk = new OracleBulkCopy(this.ConnString, OracleBulkCopyOptions.UseInternalTransaction);
-            oraBulk.DestinationTableName = tableName;
+            using (OracleBulkCopy oraBulk = new OracleBulkCopy(this.ConnString, OracleBulkCopyOptions.UseInternalTransaction))
+            {
+                oraBulk.DestinationTableName = tableName;
 
-            oraBulk.WriteToServer(dataTable);
+                oraBulk.WriteToServer(dataTable);
+            }
         }
 
         /// <summary>

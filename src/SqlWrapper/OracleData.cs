@@ -120,7 +120,7 @@ namespace ELLERIX.SqlWrapper
                         value = DBNull.Value;
                     break;
                 case SqlType.Decimal:
-                    oracleParamType = OracleType.Double;
+                    oracleParamType = OracleType.Number;
                     break;
                 case SqlType.Float:
                     oracleParamType = OracleType.Float;

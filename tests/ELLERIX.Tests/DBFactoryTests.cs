@@ -129,6 +129,16 @@ namespace ELLERIX.Tests
                 db.ClearParams();
                 Assert.Empty(db.DbParams);
             }
+            using (DBFactory db = new DBFactory("DB2"))
+            {
+                db.AddOutParam("FLAG", SqlType.Bit, 1);
+                Assert.Null(db.DbParams[0].Value);
+            }
+            using (DBFactory db = new DBFactory("ORACLECLIENT"))
+            {
+                db.AddInParam("AMOUNT", SqlType.Decimal, 12345678901234567.89m);
+                Assert.Equal(DbType.VarNumeric, db.DbParams[0].DbType);
+            }
             Assert.Equal("Connection Key not defined", Assert.Throws<Exception>(() => new DBFactory("NO_SUCH_KEY")).Message);
         }
     }

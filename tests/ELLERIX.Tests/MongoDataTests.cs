@@ -25,7 +25,7 @@ namespace ELLERIX.Tests
         [Fact]
         public void InsertReadUpdateDeleteAndUpdateTheTopRecord()
         {
-            mongo.InsertRow(new Dictionary<string, object> { { "Name", "b" }, { "Rank", 2 }, { "State", "new" } }, collection);
+            mongo.InsertRow(new Dictionary<string, object> { { "Name", "b" }, { "Rank", 2L }, { "State", "new" } }, collection);
             mongo.InsertObject(new Item { Name = "a", Rank = 1, State = "new" }, collection);
             mongo.InsertObject(new Item { Name = "c", Rank = 3, State = "done", Tags = new List<string> { "gift", "rush" } }, collection);
 
