@@ -26,9 +26,9 @@ namespace ELLERIX.Logger
                 SimpleLayout simpleLayoutHeader = new SimpleLayout();
                 SimpleLayout simpleLayoutContent = new SimpleLayout();
                 simpleLayoutContent.Text = "${longdate} ${message}";
-                LayoutWithHeaderAndFooter sImpleLayoutWithHeaderFooter = new LayoutWithHeaderAndFooter();
-                sImpleLayoutWithHeaderFooter.Header = simpleLayoutHeader;
-                sImpleLayoutWithHeaderFooter.Layout = simpleLayoutContent;
+                LayoutWithHeaderAndFooter simpleLayoutWithHeaderFooter = new LayoutWithHeaderAndFooter();
+                simpleLayoutWithHeaderFooter.Header = simpleLayoutHeader;
+                simpleLayoutWithHeaderFooter.Layout = simpleLayoutContent;
 
                 lock (ConfigLock)
                 {
@@ -43,7 +43,7 @@ namespace ELLERIX.Logger
                             logConfig = _logger.Factory.Configuration;
                             var fileLogTarget = new FileTarget()
                             {
-                                Layout = sImpleLayoutWithHeaderFooter,
+                                Layout = simpleLayoutWithHeaderFooter,
                                 FileName = FilePath + @"\" + FileName + ".log",
                                 ArchiveFileName = FilePath + @"\" + FileName + ".{####}.log",
                                 ArchiveAboveSize = 1048576 * 5,
@@ -67,7 +67,7 @@ namespace ELLERIX.Logger
                     {
                         var fileLogTarget = new FileTarget()
                         {
-                            Layout = sImpleLayoutWithHeaderFooter,
+                            Layout = simpleLayoutWithHeaderFooter,
                             FileName = FilePath + @"\" + FileName + ".log",
                             ArchiveFileName = FilePath + @"\" + FileName + ".{####}.log",
                             ArchiveAboveSize = 1048576 * 5,

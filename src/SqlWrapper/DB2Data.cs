@@ -113,29 +113,29 @@ namespace ELLERIX.SqlWrapper
         {
             IDataParameter parameter = null;
 
-            DB2Type pDbTye = DB2Type.VarChar;
+            DB2Type pDbType = DB2Type.VarChar;
 
             switch (dbType)
             {
-                case SqlType.BigInt: pDbTye = DB2Type.BigInt; break;
-                case SqlType.Binary: pDbTye = DB2Type.Binary; break;
+                case SqlType.BigInt: pDbType = DB2Type.BigInt; break;
+                case SqlType.Binary: pDbType = DB2Type.Binary; break;
                 // DB2 has no bit type, so booleans go as SmallInt 1 or 0; only "true" or "1" (any
                 // case) count as 1. A null value stays null.
-                case SqlType.Bit: pDbTye = DB2Type.SmallInt; if (value == null) break; if (value.ToString().ToLower() == "true" || value.ToString().ToLower() == "1") value = 1; else value = 0; break;
-                case SqlType.Char: pDbTye = DB2Type.Char; break;
-                case SqlType.Decimal: pDbTye = DB2Type.Decimal; break;
-                case SqlType.Float: pDbTye = DB2Type.Float; break;
-                case SqlType.Image: pDbTye = DB2Type.Blob; break;
-                case SqlType.Int: pDbTye = DB2Type.Integer; break;
-                case SqlType.NChar: pDbTye = DB2Type.NChar; break;
-                case SqlType.NText: pDbTye = DB2Type.Text; break;
+                case SqlType.Bit: pDbType = DB2Type.SmallInt; if (value == null) break; if (value.ToString().ToLower() == "true" || value.ToString().ToLower() == "1") value = 1; else value = 0; break;
+                case SqlType.Char: pDbType = DB2Type.Char; break;
+                case SqlType.Decimal: pDbType = DB2Type.Decimal; break;
+                case SqlType.Float: pDbType = DB2Type.Float; break;
+                case SqlType.Image: pDbType = DB2Type.Blob; break;
+                case SqlType.Int: pDbType = DB2Type.Integer; break;
+                case SqlType.NChar: pDbType = DB2Type.NChar; break;
+                case SqlType.NText: pDbType = DB2Type.Text; break;
                 case SqlType.NVarChar:
-                case SqlType.NVarCharMax: pDbTye = DB2Type.VarGraphic; break;
-                case SqlType.SmallInt: pDbTye = DB2Type.SmallInt; break;
-                case SqlType.Text: pDbTye = DB2Type.Text; break;
+                case SqlType.NVarCharMax: pDbType = DB2Type.VarGraphic; break;
+                case SqlType.SmallInt: pDbType = DB2Type.SmallInt; break;
+                case SqlType.Text: pDbType = DB2Type.Text; break;
 
                 case SqlType.DateTime:
-                    pDbTye = DB2Type.DateTime;
+                    pDbType = DB2Type.DateTime;
                     try
                     {
                         // Sent as a text timestamp, e.g. 5 Mar 2024 14:07 becomes "2024-03-05
@@ -147,17 +147,17 @@ namespace ELLERIX.SqlWrapper
                     catch { value = DBNull.Value; }
                     break;
 
-                case SqlType.TinyInt: pDbTye = DB2Type.SmallInt; break;
-                case SqlType.VarBinary: pDbTye = DB2Type.VarBinary; break;
+                case SqlType.TinyInt: pDbType = DB2Type.SmallInt; break;
+                case SqlType.VarBinary: pDbType = DB2Type.VarBinary; break;
                 case SqlType.VarChar:
-                case SqlType.VarCharMax: pDbTye = DB2Type.VarChar; break;
+                case SqlType.VarCharMax: pDbType = DB2Type.VarChar; break;
 
             }
 
             // The "v_" prefix must match the procedure's parameter names and is also added again
             // in GetOutValue(string).
-            if (size > 0) parameter = new DB2Parameter("v_" + paramName, pDbTye, size);
-            else parameter = new DB2Parameter("v_" + paramName, pDbTye);
+            if (size > 0) parameter = new DB2Parameter("v_" + paramName, pDbType, size);
+            else parameter = new DB2Parameter("v_" + paramName, pDbType);
 
 
             parameter.Direction = direction;

@@ -206,15 +206,15 @@ namespace ELLERIX.SqlWrapper
         /// </summary>
         private void sendEmail(string message)
         {
-            string emaiCredentials = string.Empty;
+            string emailCredentials = string.Empty;
             string emailFrom = string.Empty;
             string emailTo = string.Empty;
             try
             {
-                emaiCredentials = clGeneral.getCongigVal("EMAIL_CREDENTIALS");
+                emailCredentials = clGeneral.getCongigVal("EMAIL_CREDENTIALS");
                 emailFrom = clGeneral.getCongigVal("EMAIL_FROM");
                 emailTo = clGeneral.getCongigVal("EMAIL_TO");
-                if (!string.IsNullOrEmpty(emaiCredentials) && !string.IsNullOrEmpty(emailFrom) && !string.IsNullOrEmpty(emailTo))
+                if (!string.IsNullOrEmpty(emailCredentials) && !string.IsNullOrEmpty(emailFrom) && !string.IsNullOrEmpty(emailTo))
                 {
                     StringBuilder strb = new StringBuilder();
                     strb.Append("Whicredentilasle Conecting to the databse with key " + keyname + " we gettting this error.");
@@ -222,7 +222,7 @@ namespace ELLERIX.SqlWrapper
 
                     // EMAIL_CREDENTIALS must be "host|user|password"; any other number of parts
                     // sends nothing.
-                    string[] credentials = emaiCredentials.Split(new char[] { '|' });
+                    string[] credentials = emailCredentials.Split(new char[] { '|' });
                     if (credentials.Length == 3)
                     {
                         using (MailMessage mail = new MailMessage(emailFrom, emailTo, clGeneral.getCongigVal("EMAIL_SUBJECT"), strb.ToString()))

@@ -89,26 +89,26 @@ namespace ELLERIX.SqlWrapper
         {
             IDataParameter parameter = null;
 
-            SqlDbType pDbTye = SqlDbType.VarChar;
+            SqlDbType pDbType = SqlDbType.VarChar;
 
             switch (dbType)
             {
-                case SqlType.BigInt: pDbTye = SqlDbType.BigInt; break;
-                case SqlType.Binary: pDbTye = SqlDbType.Binary; break;
-                case SqlType.Bit: pDbTye = SqlDbType.Bit; break;
-                case SqlType.Char: pDbTye = SqlDbType.Char; break;
-                case SqlType.Decimal: pDbTye = SqlDbType.Decimal; break;
-                case SqlType.Float: pDbTye = SqlDbType.Float; break;
-                case SqlType.Image: pDbTye = SqlDbType.Image; break;
-                case SqlType.Int: pDbTye = SqlDbType.Int; break;
-                case SqlType.NChar: pDbTye = SqlDbType.NChar; break;
-                case SqlType.NText: pDbTye = SqlDbType.NText; break;
+                case SqlType.BigInt: pDbType = SqlDbType.BigInt; break;
+                case SqlType.Binary: pDbType = SqlDbType.Binary; break;
+                case SqlType.Bit: pDbType = SqlDbType.Bit; break;
+                case SqlType.Char: pDbType = SqlDbType.Char; break;
+                case SqlType.Decimal: pDbType = SqlDbType.Decimal; break;
+                case SqlType.Float: pDbType = SqlDbType.Float; break;
+                case SqlType.Image: pDbType = SqlDbType.Image; break;
+                case SqlType.Int: pDbType = SqlDbType.Int; break;
+                case SqlType.NChar: pDbType = SqlDbType.NChar; break;
+                case SqlType.NText: pDbType = SqlDbType.NText; break;
                 case SqlType.NVarChar:
-                case SqlType.NVarCharMax: pDbTye = SqlDbType.NVarChar; break;
-                case SqlType.SmallInt: pDbTye = SqlDbType.SmallInt; break;
-                case SqlType.Text: pDbTye = SqlDbType.Text; break;
+                case SqlType.NVarCharMax: pDbType = SqlDbType.NVarChar; break;
+                case SqlType.SmallInt: pDbType = SqlDbType.SmallInt; break;
+                case SqlType.Text: pDbType = SqlDbType.Text; break;
                 case SqlType.DateTime:
-                    pDbTye = SqlDbType.DateTime;
+                    pDbType = SqlDbType.DateTime;
                     try
                     {
                         if (!string.IsNullOrEmpty(value.ToString()))
@@ -122,15 +122,15 @@ namespace ELLERIX.SqlWrapper
                     }
                     catch { value = DBNull.Value; }
                     break;
-                case SqlType.TinyInt: pDbTye = SqlDbType.TinyInt; break;
-                case SqlType.VarBinary: pDbTye = SqlDbType.VarBinary; break;
+                case SqlType.TinyInt: pDbType = SqlDbType.TinyInt; break;
+                case SqlType.VarBinary: pDbType = SqlDbType.VarBinary; break;
                 case SqlType.VarChar:
-                case SqlType.VarCharMax: pDbTye = SqlDbType.VarChar; break;
+                case SqlType.VarCharMax: pDbType = SqlDbType.VarChar; break;
             }
 
             // "@" is added here and again in GetOutValue(string); callers give the bare name.
-            if (size > 0) parameter = new SqlParameter("@" + paramName, pDbTye, size);
-            else parameter = new SqlParameter("@" + paramName, pDbTye);
+            if (size > 0) parameter = new SqlParameter("@" + paramName, pDbType, size);
+            else parameter = new SqlParameter("@" + paramName, pDbType);
 
             parameter.Direction = direction;
             if (direction != ParameterDirection.Output || value != null) parameter.Value = value;
