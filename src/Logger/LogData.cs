@@ -20,7 +20,7 @@ namespace ELLERIX.Logger
         /// unrecognised. It writes only to the file in web-log format and never to the database or
         /// queue.
         /// </summary>
-        private static void WritePrivate(string SubModule, string FileName, LogMode logMode, string sMessage)
+        private static void WriteW3CLog(string SubModule, string FileName, LogMode logMode, string sMessage)
         {
             try
             {
@@ -129,11 +129,11 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, logMode.ToString(), 0);
 
-                // The file is written before the database or queue. If saveinDatabse throws, the
-                // file entry has already been kept and the exception is swallowed below.
+                // The file is written before the database or queue. If saveToDatabaseOrQueue throws,
+                // the file entry has already been kept and the exception is swallowed below.
                 LogFile(sPath, SubModule, logMode.ToString(), sMessage, timeTaken.ToString());
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, sMessage);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, sMessage);
             }
             catch
             {
@@ -193,7 +193,7 @@ namespace ELLERIX.Logger
                 LogFile(sPath, SubModule, logMode.ToString(), sMessage, timeTaken.ToString(), uriStream, uriQuery, uriPort, userAgent);
 
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, sMessage);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, sMessage);
             }
             catch
             {
@@ -261,7 +261,7 @@ namespace ELLERIX.Logger
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, "0");
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, msg);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, msg);
             }
             catch
             {
@@ -324,7 +324,7 @@ namespace ELLERIX.Logger
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, "0");
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, msg);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, msg);
             }
             catch
             {
@@ -389,7 +389,7 @@ namespace ELLERIX.Logger
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString());
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, msg);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, msg);
             }
             catch
             {
@@ -454,7 +454,7 @@ namespace ELLERIX.Logger
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString());
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, msg);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, msg);
             }
             catch
             {
@@ -519,7 +519,7 @@ namespace ELLERIX.Logger
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString(), uriStream, uriQuery, uriPort, userAgent);
 
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, msg);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, msg);
             }
             catch
             {
@@ -585,7 +585,7 @@ namespace ELLERIX.Logger
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString(), uriStream, uriQuery, uriPort, userAgent);
 
                 if (isDbLog)
-                    saveinDatabse(SubModule, logMode.ToString(), statusCode, msg);
+                    saveToDatabaseOrQueue(SubModule, logMode.ToString(), statusCode, msg);
             }
             catch
             {
@@ -691,7 +691,7 @@ namespace ELLERIX.Logger
 
                     sbLog.Append(DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss") + " ");
 
-                    sbLog.Append(getServerIPAdd() + " ");
+                    sbLog.Append(getServerIPAddress() + " ");
 
                     // A blank field becomes "-", and the space after each value acts as the separator.
                     // SubModule fills the cs-method column.
@@ -758,7 +758,7 @@ namespace ELLERIX.Logger
 
                     sbLog.Append(DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss") + " ");
 
-                    sbLog.Append(getServerIPAdd() + " ");
+                    sbLog.Append(getServerIPAddress() + " ");
 
                     sbLog.Append((sMethod != "") ? sMethod.Replace(' ', '+') + " " : "- ");
 
@@ -838,15 +838,15 @@ namespace ELLERIX.Logger
             catch { }
         }
 
-        private static string getServerIPAdd()
+        private static string getServerIPAddress()
         {
             try
             {
                 // This is the first address that DNS resolves for the host, which may be an IPv6
-                // address despite the variable name.
+                // address.
                 System.Net.IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
-                System.Net.IPAddress ipv4 = host.AddressList[0];
-                return (ipv4.ToString() != "") ? ipv4.ToString() : "-";
+                System.Net.IPAddress address = host.AddressList[0];
+                return (address.ToString() != "") ? address.ToString() : "-";
             }
             catch
             {
@@ -871,7 +871,7 @@ namespace ELLERIX.Logger
         /// LOGING_MODE "D" writes to the database, and any other value pushes a pipe-delimited
         /// record to the message queue. A '|' inside desc is not escaped, so it splits the record.
         /// </summary>
-        private static void saveinDatabse(string method, string logmode, string priority, string desc)
+        private static void saveToDatabaseOrQueue(string method, string logmode, string priority, string desc)
         {
             try
             {
@@ -923,7 +923,7 @@ namespace ELLERIX.Logger
                         WritePlainTextLog(SubModule, FileName, logMode, Message.Trim());
                         return;
                     default:
-                        WritePrivate(SubModule, FileName, logMode, Message.Trim());
+                        WriteW3CLog(SubModule, FileName, logMode, Message.Trim());
                         return;
                 }
 
@@ -954,7 +954,7 @@ namespace ELLERIX.Logger
         }
 
         /// <summary>
-        /// Writes "timestamp message" lines with no header. Unlike WritePrivate, it honours neither
+        /// Writes "timestamp message" lines with no header. Unlike WriteW3CLog, it honours neither
         /// DISABLELOG nor the FileName clearing by mode.
         /// </summary>
         private static void WritePlainTextLog(string SubModule, string FileName, LogMode logMode, string Message)
