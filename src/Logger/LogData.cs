@@ -255,9 +255,9 @@ namespace ELLERIX.Logger
 
                 // Source, TargetSite and StackTrace are null for an exception that was never
                 // thrown; they are written empty.
-                string msg = "Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
-                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
-                             ex?.StackTrace?.ToString().Trim();
+                string msg = "Message:" + ex?.Message.Trim() + ",Source:" + ex?.Source?.Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.Trim() + ",Trace:" +
+                             ex?.StackTrace?.Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, "0");
                 if (isDbLog)
@@ -318,9 +318,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = methodName + "::Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
-                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
-                             ex?.StackTrace?.ToString().Trim();
+                string msg = methodName + "::Message:" + ex?.Message.Trim() + ",Source:" + ex?.Source?.Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.Trim() + ",Trace:" +
+                             ex?.StackTrace?.Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, "0");
                 if (isDbLog)
@@ -383,9 +383,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = "Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
-                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
-                             ex?.StackTrace?.ToString().Trim();
+                string msg = "Message:" + ex?.Message.Trim() + ",Source:" + ex?.Source?.Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.Trim() + ",Trace:" +
+                             ex?.StackTrace?.Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString());
                 if (isDbLog)
@@ -448,9 +448,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = methodName + "::Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
-                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
-                             ex?.StackTrace?.ToString().Trim();
+                string msg = methodName + "::Message:" + ex?.Message.Trim() + ",Source:" + ex?.Source?.Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.Trim() + ",Trace:" +
+                             ex?.StackTrace?.Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString());
                 if (isDbLog)
@@ -512,9 +512,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = "Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
-                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
-                             ex?.StackTrace?.ToString().Trim();
+                string msg = "Message:" + ex?.Message.Trim() + ",Source:" + ex?.Source?.Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.Trim() + ",Trace:" +
+                             ex?.StackTrace?.Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString(), uriStream, uriQuery, uriPort, userAgent);
 
@@ -578,9 +578,9 @@ namespace ELLERIX.Logger
                 sPath =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, LogMode.Excep.ToString(), 0);
 
-                string msg = methodName + "::Message:" + ex?.Message.ToString().Trim() + ",Source:" + ex?.Source?.ToString().Trim() +
-                             ",Method:" + ex?.TargetSite?.Name.ToString().Trim() + ",Trace:" +
-                             ex?.StackTrace?.ToString().Trim();
+                string msg = methodName + "::Message:" + ex?.Message.Trim() + ",Source:" + ex?.Source?.Trim() +
+                             ",Method:" + ex?.TargetSite?.Name.Trim() + ",Trace:" +
+                             ex?.StackTrace?.Trim();
 
                 LogFile(sPath, SubModule, logMode.ToString(), msg, iTimetaken.ToString(), uriStream, uriQuery, uriPort, userAgent);
 
@@ -977,16 +977,10 @@ namespace ELLERIX.Logger
                 string sPathFile =
                     sPath + "\\" + GetCurrentFileName(sPath, FileName, logMode.ToString(), 0);
 
-                FileInfo objFile = null;
-
                 lock (FileLock)
                 {
                     try
                     {
-                        if (File.Exists(sPathFile))
-                        {
-                            objFile = new FileInfo(sPathFile);
-                        }
                         StreamWriter sw = File.AppendText(sPathFile);
                         sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + Message);
                         sw.Close();
@@ -996,10 +990,6 @@ namespace ELLERIX.Logger
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message);
-                    }
-                    finally
-                    {
-                        objFile = null;
                     }
                 }
 

@@ -65,8 +65,7 @@ namespace ELLERIX.Logger
                         rollingFileAppender.PreserveLogFileNameExtension = true;
 
                         rollingFileAppender.ActivateOptions();
-                        var log4netAppender = rollingFileAppender;
-                        log4net.Config.BasicConfigurator.Configure(log4netAppender);
+                        log4net.Config.BasicConfigurator.Configure(rollingFileAppender);
                         ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.Level = Level.Debug;
 
                     }

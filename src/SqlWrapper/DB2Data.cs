@@ -171,8 +171,7 @@ namespace ELLERIX.SqlWrapper
         public int RunProc(string procName, List<IDataParameter> prams)
         {
             CreateCommand(procName, prams);
-            int rtn = cmd.ExecuteNonQuery();
-            return rtn;
+            return cmd.ExecuteNonQuery();
         }
         public void RunProc(string procName, List<IDataParameter> prams, out object objResult)
         {
@@ -239,8 +238,7 @@ namespace ELLERIX.SqlWrapper
             cmd = new DB2Command(Sql, (DB2Connection)Connection);
             cmd.CommandType = CommandType.Text;
             cmd.CommandTimeout = CommandTimeOut;
-            int rtn = cmd.ExecuteNonQuery();
-            return rtn;
+            return cmd.ExecuteNonQuery();
         }
 
         public DataTable GetSqlDataTable(string Sql)

@@ -250,11 +250,9 @@ namespace ELLERIX.SqlWrapper
 
         public int RunProc(string procName)
         {
-            int result = 0; 
             try
             {
-                result = DBMethods.RunProc(procName, dbParams);
-                return result;
+                return DBMethods.RunProc(procName, dbParams);
             }
             catch (Exception ex)
             {

@@ -141,8 +141,7 @@ namespace ELLERIX.SqlWrapper
         public int RunProc(string procName, List<IDataParameter> prams)
         {
             CreateCommand(procName, prams);
-            int rtn = cmd.ExecuteNonQuery();
-            return rtn;
+            return cmd.ExecuteNonQuery();
         }
         public void RunProc(string procName, List<IDataParameter> prams, out object objResult)
         {

@@ -184,8 +184,7 @@ namespace ELLERIX.SqlWrapper
 		public int RunProc(string procName, List<IDataParameter> prams)
 		{
 			this.CreateCommand(procName, prams);
-			int iRetVal = cmd.ExecuteNonQuery();
-			return iRetVal;
+			return cmd.ExecuteNonQuery();
 		}
 		public void RunProc(string procName, List<IDataParameter> prams, out object objResult)
 		{
@@ -235,9 +234,7 @@ namespace ELLERIX.SqlWrapper
 				strQry = "SET SESSION WAIT_TIMEOUT=" + this.CommandTimeOut + ";" + strQry;
 				cmd = new MySql.Data.MySqlClient.MySqlCommand(strQry, con);
 
-				int iRetVal = cmd.ExecuteNonQuery();
-
-				return iRetVal;
+				return cmd.ExecuteNonQuery();
 			}
 			catch (Exception ex)
 			{
@@ -381,8 +378,7 @@ namespace ELLERIX.SqlWrapper
 
 				// The first column of the first row must parse as an int. If the query fails,
 				// returns no row, or the value cannot be parsed, the error is thrown.
-				int iRetVal = int.Parse(cmd.ExecuteScalar().ToString());
-				return iRetVal;
+				return int.Parse(cmd.ExecuteScalar().ToString());
 			}
 			catch (Exception)
 			{
@@ -410,7 +406,7 @@ namespace ELLERIX.SqlWrapper
 		public object GetOutValue(string name)
 		{
 			if (cmd != null && cmd.Parameters.Count > 0)
-				return ((MySql.Data.MySqlClient.MySqlParameter)cmd.Parameters["v_" + name]).Value;
+				return cmd.Parameters["v_" + name].Value;
 			else
 				return null;
 		}
@@ -422,7 +418,7 @@ namespace ELLERIX.SqlWrapper
 		public object GetOutValue(int index)
 		{
 			if (cmd != null && cmd.Parameters.Count > 0)
-				return ((MySql.Data.MySqlClient.MySqlParameter)cmd.Parameters[index]).Value;
+				return cmd.Parameters[index].Value;
 			else
 				return null;
 		}

@@ -229,8 +229,7 @@ namespace ELLERIX.SqlWrapper
         public int RunProc(string procName, List<IDataParameter> prams)
         {
             this.CreateCommand(procName, prams);
-            int iRetVal = cmd.ExecuteNonQuery();
-            return iRetVal;
+            return cmd.ExecuteNonQuery();
         }
 
 
@@ -341,7 +340,7 @@ namespace ELLERIX.SqlWrapper
         public object GetOutValue(string name)
         {
             if (cmd != null && cmd.Parameters.Count > 0)
-                return ((OracleParameter)cmd.Parameters["v_" + name]).Value;
+                return cmd.Parameters["v_" + name].Value;
             else
                 return null;
         }
@@ -353,7 +352,7 @@ namespace ELLERIX.SqlWrapper
         public object GetOutValue(int index)
         {
             if (cmd != null && cmd.Parameters.Count > 0)
-                return ((OracleParameter)cmd.Parameters[index]).Value;
+                return cmd.Parameters[index].Value;
             else
                 return null;
         }
@@ -365,9 +364,7 @@ namespace ELLERIX.SqlWrapper
             cmd.CommandType = CommandType.Text;
             cmd.CommandTimeout = this.CommandTimeOut;
 
-            int iRetVal = cmd.ExecuteNonQuery();
-
-            return iRetVal;
+            return cmd.ExecuteNonQuery();
         }
 
         public DataTable GetSqlDataTable(string sqlQry)

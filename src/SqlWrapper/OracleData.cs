@@ -212,8 +212,7 @@ namespace ELLERIX.SqlWrapper
         public int RunProc(string procName, List<IDataParameter> prams)
         {
             this.CreateCommand(procName, prams);
-            var rowsCount = this.cmd.ExecuteNonQuery();
-            return rowsCount;
+            return this.cmd.ExecuteNonQuery();
         }
         /// <summary>
         /// Appends one ref-cursor output named cv_1 after the caller's parameters, so the procedure
@@ -329,8 +328,7 @@ namespace ELLERIX.SqlWrapper
             this.cmd = new OracleCommand(sqlQry, (OracleConnection)this.Connection);
             this.cmd.CommandType = CommandType.Text;
             this.cmd.CommandTimeout = CommandTimeOut;
-            var rowCnt = cmd.ExecuteNonQuery();
-            return rowCnt;
+            return cmd.ExecuteNonQuery();
         }
 
         public DataTable GetSqlDataTable(string sqlQry)
