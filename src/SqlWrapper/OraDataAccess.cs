@@ -28,7 +28,7 @@ namespace ELLERIX.SqlWrapper
             CommandTimeOut = cmdTimeOut;
         }
 
-        #region IMethods Implementation
+        #region IDbMethods Implementation
         public string ConnString
         {
             get;
