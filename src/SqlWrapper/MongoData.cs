@@ -122,8 +122,8 @@ namespace ELLERIX.SqlWrapper
                 // Strict output mode emits plain JSON (for example {"$oid": ...}) that Newtonsoft
                 // can parse; _id is kept here, so T must tolerate or map it. An empty collection
                 // gives an empty list.
-                var value = collection.Find(new BsonDocument()).ToList().ToJson(jsonSetting);
-                response = JsonConvert.DeserializeObject<List<T>>(value);
+                var json = collection.Find(new BsonDocument()).ToList().ToJson(jsonSetting);
+                response = JsonConvert.DeserializeObject<List<T>>(json);
             }
             catch (Exception ex)
             {
@@ -152,8 +152,8 @@ namespace ELLERIX.SqlWrapper
                 if (collection.Find(filter).Count() > 0)
                 {
                     // _id is projected away so T needs no field for it.
-                    var value1 = collection.Find(filter).Project(Builders<BsonDocument>.Projection.Exclude("_id")).ToList().ToJson(jsonSetting);
-                    response = JsonConvert.DeserializeObject<List<T>>(value1);
+                    var json = collection.Find(filter).Project(Builders<BsonDocument>.Projection.Exclude("_id")).ToList().ToJson(jsonSetting);
+                    response = JsonConvert.DeserializeObject<List<T>>(json);
                 }
                 else
                     response = null;
@@ -180,8 +180,8 @@ namespace ELLERIX.SqlWrapper
                 var collection = mongoDatabase.GetCollection<BsonDocument>(collectionName);
                 if (collection.Find(filter).Count() > 0)
                 {
-                    var value = collection.Find(filter).Project(Builders<BsonDocument>.Projection.Exclude("_id")).ToList().ToJson(jsonSetting);
-                    response = JsonConvert.DeserializeObject<List<T>>(value);
+                    var json = collection.Find(filter).Project(Builders<BsonDocument>.Projection.Exclude("_id")).ToList().ToJson(jsonSetting);
+                    response = JsonConvert.DeserializeObject<List<T>>(json);
                 }
                 else
                     response = null;
@@ -224,8 +224,8 @@ namespace ELLERIX.SqlWrapper
                 // filter again itself.
                 if (collection.Find(filter).Count() > 0)
                 {
-                    var value = collection.FindOneAndUpdate(filter, update, findOneAndUpdateOptions).ToJson(jsonSetting);
-                    response = JsonConvert.DeserializeObject<T>(value);
+                    var json = collection.FindOneAndUpdate(filter, update, findOneAndUpdateOptions).ToJson(jsonSetting);
+                    response = JsonConvert.DeserializeObject<T>(json);
                 }
                 else
                     response = default(T);
@@ -264,8 +264,8 @@ namespace ELLERIX.SqlWrapper
                 };
                 if (collection.Find(filter).Count() > 0)
                 {
-                    var value = collection.FindOneAndUpdate(filter, update, findOneAndUpdateOptions).ToJson(jsonSetting);
-                    response = JsonConvert.DeserializeObject<T>(value);
+                    var json = collection.FindOneAndUpdate(filter, update, findOneAndUpdateOptions).ToJson(jsonSetting);
+                    response = JsonConvert.DeserializeObject<T>(json);
                 }
                 else
                     response = default(T);
