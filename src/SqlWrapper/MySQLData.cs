@@ -309,7 +309,7 @@ namespace ELLERIX.SqlWrapper
 		{
 			MySql.Data.MySqlClient.MySqlConnection con = null;
 			MySql.Data.MySqlClient.MySqlCommand cmd = null;
-			DataSet dtRet = new DataSet();
+			DataSet dsRet = new DataSet();
 			MySql.Data.MySqlClient.MySqlDataAdapter da = null;
 
 			try
@@ -321,7 +321,7 @@ namespace ELLERIX.SqlWrapper
 				cmd = new MySql.Data.MySqlClient.MySqlCommand(sqlQry, con);
 				da = new MySql.Data.MySqlClient.MySqlDataAdapter(cmd);
 
-				da.Fill(dtRet);
+				da.Fill(dsRet);
 			}
 			catch (Exception ex)
 			{
@@ -343,7 +343,7 @@ namespace ELLERIX.SqlWrapper
 
 			}
 
-			return dtRet;
+			return dsRet;
 		}
 
 		/// <summary>

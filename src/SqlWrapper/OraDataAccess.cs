@@ -385,19 +385,19 @@ namespace ELLERIX.SqlWrapper
         public DataSet GetSqlDataSet(string sqlQry)
         {
             OpenConnection();
-            DataSet dtRet = new DataSet();
+            DataSet dsRet = new DataSet();
 
             cmd = new OracleCommand(sqlQry, conn);
             cmd.CommandType = CommandType.Text;
             cmd.CommandTimeout = this.CommandTimeOut;
             da = new OracleDataAdapter(cmd);
 
-            da.Fill(dtRet);
+            da.Fill(dsRet);
 
             // Only this text-query method closes the connection afterwards; ExecuteSQL and
             // GetSqlDataTable leave it open.
             ClosConnection();
-            return dtRet;
+            return dsRet;
         }
 
 
