@@ -53,8 +53,8 @@ namespace ELLERIX.Logger
                                 Name = FileName
                             };
                             logConfig.AddTarget(FileName, fileLogTarget);
-                            var logInfo = new LoggingRule(FileName, LogLevel.Trace, fileLogTarget);
-                            logConfig.LoggingRules.Add(logInfo);
+                            var logRule = new LoggingRule(FileName, LogLevel.Trace, fileLogTarget);
+                            logConfig.LoggingRules.Add(logRule);
                             NLog.LogManager.ReconfigExistingLoggers();
                         }
                         else
@@ -77,8 +77,8 @@ namespace ELLERIX.Logger
                             Name = FileName
                         };
                         logConfig.AddTarget(FileName, fileLogTarget);
-                        var logInfo = new LoggingRule(FileName, LogLevel.Trace, fileLogTarget);
-                        logConfig.LoggingRules.Add(logInfo);
+                        var logRule = new LoggingRule(FileName, LogLevel.Trace, fileLogTarget);
+                        logConfig.LoggingRules.Add(logRule);
                         NLog.LogManager.Configuration = logConfig;
                         NLog.LogManager.ReconfigExistingLoggers();
                     }
